@@ -130,7 +130,7 @@ namespace TrayMC
 		/// share storage.
 		/// </summary>
 		[StructLayout(LayoutKind.Explicit, Size=148, CharSet=CharSet.Ansi)]
-		public struct MIXERCONTROL {
+		public unsafe struct MIXERCONTROL {
 			[FieldOffset(0)]
 		    public int cbStruct;         /* size in bytes of MIXERCONTROL */
 		    [FieldOffset(4)]
@@ -142,11 +142,9 @@ namespace TrayMC
 		    [FieldOffset(16)]
 		    public int cMultipleItems;   /* if MIXERCONTROL_CONTROLF_MULTIPLE set */
 		    [FieldOffset(20)]
-			[MarshalAs(UnmanagedType.ByValTStr, SizeConst=MIXER_SHORT_NAME_CHARS)]
-		    public string szShortName;     /* short name of control */
+		    public fixed byte szShortName[MIXER_SHORT_NAME_CHARS];     /* short name of control */
 		    [FieldOffset(36)]
-			[MarshalAs(UnmanagedType.ByValTStr, SizeConst=MIXER_LONG_NAME_CHARS)]
-		    public string szName;          /* long name of control */
+		    public fixed byte szName[MIXER_LONG_NAME_CHARS];          /* long name of control */
 			/*
 		     * NOTE: 64-bit values should NOT be used in any control details except for
 		     *  the MIXERCONTROL_CONTROLTYPE_CUSTOM control.
@@ -653,8 +651,8 @@ namespace TrayMC
 			for (i=0; i<mixers[active].LineItems.Length; i++) {
 				if (Object.ReferenceEquals(sender, mixers[active].LineItems[i])) break;
 			}
-			(sender as MenuItem).Checked=!(sender as MenuItem).Checked;
-			SetMute(i, !(sender as MenuItem).Checked);
+			// A checked item is unmuted, so a click mutes it; SetMute sets the check mark from the device.
+			SetMute(i, (sender as MenuItem).Checked);
 		}
 
 
