@@ -259,6 +259,7 @@ namespace TrayMC
 				if (key==null) {
 					key=settings_key.CreateSubKey(path[i]);
 				}
+				if (settings_key!=Registry.CurrentUser) settings_key.Close();
 				settings_key=key;
 			}
 
@@ -270,6 +271,8 @@ namespace TrayMC
 			// A saved index beyond the current mixer count (for example after a device was
 			// removed) falls back to mixer 0.
 			if (default_mixer<0 || default_mixer>=mixers.Length) default_mixer=0;
+			// With no mixer at all there is none to activate or refresh.
+			if (mixers.Length==0) return;
 			change_mixer_Click(mixers[default_mixer].MenuItem, null);
 
 			RefreshState();
