@@ -249,7 +249,7 @@ namespace TrayMC
 
 			//
 			// Set up the settings component
-			string[] path=REGISTRY_ROOT.Split((char)('\\'));
+			string[] path=REGISTRY_ROOT.Split('\\');
 			RegistryKey key;
 			settings_key=Registry.CurrentUser;
 			// Each segment of REGISTRY_ROOT is opened writable under HKCU, or created if it is
