@@ -381,7 +381,7 @@ namespace TrayMC
 
 		/* Retrieves all the mixers on the computer to which this program has access. */
 		public void InitMixers() {
-			int devcount, destinations, connections, i, device;
+			int devcount, destinations, connections, i;
 			string output = "";
 			
 			devcount = MixerGetNumDevs();
