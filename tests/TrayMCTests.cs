@@ -11,9 +11,9 @@ namespace TrayMC.Tests
 	using Tray = global::TrayMC.TrayMC;
 
 	/// <summary>
-	/// The program's jobs, through its own classes and the winmm stand-in. The stand-in starts with
-	/// mixer A (Wave unmuted, CD Audio muted, Microphone without a mute control) and mixer B (Line
-	/// In unmuted, Auxiliary muted); a test that mutes a source unmutes it again.
+	/// What the program does, through its own classes and the winmm stand-in. The stand-in starts
+	/// with mixer A (Wave unmuted, CD Audio muted, Microphone without a mute control) and mixer B
+	/// (Line In unmuted, Auxiliary muted); a test that mutes a source unmutes it again.
 	/// </summary>
 	[TestFixture]
 	public class TrayMCTests {
